@@ -16,7 +16,8 @@ namespace EppCsvConverter
     internal sealed class MainForm : Form
     {
         private static readonly Color SuccessColor = Color.FromArgb(19, 120, 75);
-        private const string UpdateManifestUrl = "https://updates.example/app_konwerter/oss/manifest.json";
+        // KONWERTER_UPDATE_URL overrides the manifest address.
+        private static string UpdateManifestUrl { get { return Environment.GetEnvironmentVariable("KONWERTER_UPDATE_URL") ?? "https://updates.example/app_konwerter/oss/manifest.json"; } }
         private readonly TextBox inputPath = new TextBox();
         private readonly TextBox outputPath = new TextBox();
         private readonly TextBox searchBox = new TextBox();

@@ -12,11 +12,13 @@ namespace EppCsvConverter
 {
     internal static class WfirmaApi
     {
-        private const string CompaniesUrl = "https://api2.wfirma.pl/user_companies/find?inputFormat=xml&outputFormat=xml";
-        private const string DeclarationCountriesUrl = "https://api2.wfirma.pl/declaration_countries/find?outputFormat=xml&inputFormat=xml&company_id=";
-        private const string VatCodesUrl = "https://api2.wfirma.pl/vat_codes/find?outputFormat=xml&inputFormat=xml&company_id=";
-        private const string InvoicesAddUrl = "https://api2.wfirma.pl/invoices/add?outputFormat=xml&inputFormat=xml&company_id=";
-        private const string InvoicesFindUrl = "https://api2.wfirma.pl/invoices/find?outputFormat=xml&inputFormat=xml&company_id=";
+        // KONWERTER_WFIRMA_URL overrides wFirma's API address.
+        private static string ApiUrl { get { return Environment.GetEnvironmentVariable("KONWERTER_WFIRMA_URL") ?? "https://api2.wfirma.pl/"; } }
+        private static string CompaniesUrl { get { return ApiUrl + "user_companies/find?inputFormat=xml&outputFormat=xml"; } }
+        private static string DeclarationCountriesUrl { get { return ApiUrl + "declaration_countries/find?outputFormat=xml&inputFormat=xml&company_id="; } }
+        private static string VatCodesUrl { get { return ApiUrl + "vat_codes/find?outputFormat=xml&inputFormat=xml&company_id="; } }
+        private static string InvoicesAddUrl { get { return ApiUrl + "invoices/add?outputFormat=xml&inputFormat=xml&company_id="; } }
+        private static string InvoicesFindUrl { get { return ApiUrl + "invoices/find?outputFormat=xml&inputFormat=xml&company_id="; } }
         private const string CompaniesRequest = "<api><user_companies><parameters><limit>100</limit></parameters></user_companies></api>";
         private const string CountriesRequest = "<api><declaration_countries><parameters><limit>300</limit></parameters></declaration_countries></api>";
         private const string VatCodesRequest = "<api><vat_codes><parameters><limit>200</limit></parameters></vat_codes></api>";
@@ -350,7 +352,7 @@ namespace EppCsvConverter
                     string responseXml = reader.ReadToEnd();
                     // Every successful exchange is logged together with its request body and
                     // response body.
-                    ApiExchangeLog.Write(operation, url, xml, (int)response.StatusCode, responseXml);
+                    ApiExchangeLog.Write(operation, url, xml, (int)response.StatusCode, responseXml, null);
                     return responseXml;
                 }
             }
