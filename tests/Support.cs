@@ -63,7 +63,6 @@ namespace KonwerterEppCsv.Tests
             Environment.SetEnvironmentVariable("KONWERTER_WFIRMA_URL", url + "wfirma/");
             Environment.SetEnvironmentVariable("KONWERTER_FAKTUROWNIA_URL", url + "fakturownia/{0}/");
             Environment.SetEnvironmentVariable("KONWERTER_NBP_URL", url + "nbp/");
-            Environment.SetEnvironmentVariable("KONWERTER_UPDATE_URL", url + "updates/manifest.json");
             return url;
         }
     }
