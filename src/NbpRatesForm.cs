@@ -75,9 +75,11 @@ namespace EppCsvConverter
             }
             catch (WebException ex)
             {
-                var response = ex.Response as HttpWebResponse;
-                if (response != null && response.StatusCode == HttpStatusCode.NotFound) throw new InvalidOperationException(missing);
-                throw new InvalidOperationException("Nie udało się pobrać kursu z NBP: " + ex.Message);
+                using (var response = ex.Response as HttpWebResponse)
+                {
+                    if (response != null && response.StatusCode == HttpStatusCode.NotFound) throw new InvalidOperationException(missing);
+                    throw new InvalidOperationException("Nie udało się pobrać kursu z NBP: " + ex.Message);
+                }
             }
             Dictionary<string, object> rate = LicenseProtocol.Rows(LicenseProtocol.Json().Deserialize<Dictionary<string, object>>(text), "rates")
                 .OrderBy(r => LicenseProtocol.Str(r, "effectiveDate"), StringComparer.Ordinal).LastOrDefault();

@@ -73,16 +73,29 @@ namespace KonwerterEppCsv.Tests
     }
 
     /// <summary>
-    /// Runs window code on a thread of its own, closing every modal dialog it opens (the licence
-    /// dialog at start, message boxes) and recording their captions.
+    /// Runs window code on one long-lived UI thread, as the program has one, closing every modal
+    /// dialog the code opens (the licence dialog at start, message boxes) and recording their
+    /// captions; handle may take a dialog over instead.
     /// </summary>
     internal static class Ui
     {
+        private static readonly System.Collections.Concurrent.BlockingCollection<Action> Work = StartThread();
+
+        private static System.Collections.Concurrent.BlockingCollection<Action> StartThread()
+        {
+            var work = new System.Collections.Concurrent.BlockingCollection<Action>();
+            var thread = new Thread(() => { foreach (Action action in work.GetConsumingEnumerable()) action(); }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            return work;
+        }
+
         public static List<string> Run(Action body, Func<Form, bool> handle = null)
         {
             var captions = new List<string>();
             Exception error = null;
-            var thread = new Thread(() =>
+            var finished = new ManualResetEventSlim();
+            Work.Add(() =>
             {
                 var timer = new System.Windows.Forms.Timer { Interval = 100 };
                 timer.Tick += delegate
@@ -92,11 +105,9 @@ namespace KonwerterEppCsv.Tests
                 timer.Start();
                 try { body(); }
                 catch (Exception ex) { error = ex is TargetInvocationException ? ex.InnerException : ex; }
-                finally { timer.Dispose(); }
+                finally { timer.Dispose(); finished.Set(); }
             });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            if (!thread.Join(120000)) throw new TimeoutException("Window code did not finish.");
+            if (!finished.Wait(120000)) throw new TimeoutException("Window code did not finish.");
             if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
             return captions;
         }
