@@ -375,10 +375,10 @@ namespace EppCsvConverter {
         internal static bool Missing(string value) { return string.IsNullOrWhiteSpace(value) || value.Trim().Equals("Brak", StringComparison.OrdinalIgnoreCase); }
         internal static string First(params string[] values) { return values.FirstOrDefault(value => !Missing(value)) ?? ""; }
         /// <summary>
-        /// Strips everything but letters and digits, plus a leading PL before a digit, e.g. "PL
+        /// Strips everything but letters and digits, plus a leading PL before the digits, e.g. "PL
         /// 111-222-33-44" -&gt; "1112223344".
         /// </summary>
-        private static string NormalizeNip(string value) { return Regex.Replace((value ?? "").Trim().ToUpperInvariant(), @"[^A-Z0-9]|^PL(?=\d)", ""); }
+        private static string NormalizeNip(string value) { return Regex.Replace((value ?? "").Trim().ToUpperInvariant(), @"[^A-Z0-9]|^PL(?=[^A-Z0-9]*\d)", ""); }
         private static string FirstPartyValue(IEnumerable<EppConverter.Party> parties, Func<EppConverter.Party, string> getter) { return First(parties.Select(getter).ToArray()); }
     }
 }

@@ -123,7 +123,7 @@ namespace KonwerterEppCsv.Tests
         [Fact]
         public void EdiExportBuildsAFileThatLoadsBack()
         {
-            var orders = MarketplaceCsvConverter.LoadAllegro(Sandbox.Data("allegro.csv"), "1234563218").Invoices.Take(2).ToList();
+            var orders = MarketplaceCsvConverter.LoadAllegro(Sandbox.Data("allegro.csv"), "PL 123-456-32-18").Invoices.Take(2).ToList();
             var export = new EppAccountingExport(orders, true, null, "1234563218", true);
             // The sender's address is not in the report, so the file cannot be built yet.
             Assert.Contains("pełny adres nadawcy", Assert.Throws<InvalidDataException>(() => export.BuildFile()).Message);
@@ -136,6 +136,8 @@ namespace KonwerterEppCsv.Tests
             Assert.Equal(new[] { "FS A-1", "FS A-2" }, loaded.Invoices.Select(i => i.InvoiceNumber));
             Assert.Equal(new[] { 123.00m, 54.00m }, loaded.Invoices.Select(i => i.Gross));
             Assert.Equal("Sklep Demo", loaded.Invoices[0].Seller.Name);
+            // The sender's NIP is written without its PL prefix and separators.
+            Assert.Equal("1234563218", loaded.Invoices[0].Seller.Nip);
         }
 
         [Fact]
