@@ -128,7 +128,9 @@ namespace KonwerterEppCsv.Tests
             // The sender's address is not in the report, so the file cannot be built yet.
             Assert.Contains("pełny adres nadawcy", Assert.Throws<InvalidDataException>(() => export.BuildFile()).Message);
             export.Sender.Name = "Sklep Demo"; export.Sender.Street = "ul. Handlowa 10"; export.Sender.PostalCode = "00-950"; export.Sender.City = "Warszawa"; export.Sender.CountryCode = "PL";
-            byte[] file = export.BuildFile();
+            byte[] file = null;
+            // The export window reads its fields and grid back before building the file.
+            Ui.Run(() => { using (var form = new EppExportForm(export)) { Ui.Call(form, "PrepareFile", null, EventArgs.Empty); Assert.Equal(System.Windows.Forms.DialogResult.OK, form.DialogResult); file = form.Contents; } });
             Assert.Equal(2, export.ExportedPositions);
             string path = Path.Combine(Sandbox.NewFolder(), "export.epp");
             File.WriteAllBytes(path, file);
