@@ -365,10 +365,7 @@ namespace EppCsvConverter
                 // Only the invoices/add URL maps 400, 401, 403, 422 and 429 to
                 // WfirmaWriteRejectedException. This check must stay ahead of the generic 401/403
                 // branch, or a rejected invoice write would surface as a credentials error.
-                if (url.StartsWith(InvoicesAddUrl, StringComparison.Ordinal) && response != null &&
-                    (response.StatusCode == HttpStatusCode.BadRequest || response.StatusCode == HttpStatusCode.Unauthorized ||
-                     response.StatusCode == HttpStatusCode.Forbidden || (int)response.StatusCode == 422 ||
-                     (int)response.StatusCode == 429))
+                if (response != null && IsRejectedWrite(url, (int)response.StatusCode))
                     throw new WfirmaWriteRejectedException("wFirma odrzuciła zapis (HTTP " + (int)response.StatusCode + "). " + detail);
                 if (response != null && (response.StatusCode == HttpStatusCode.Unauthorized || response.StatusCode == HttpStatusCode.Forbidden))
                     throw new InvalidOperationException("wFirma odrzuciła dane dostępowe. Sprawdź appKey, accessKey i secretKey.");
@@ -376,6 +373,14 @@ namespace EppCsvConverter
                 // without an HTTP code.
                 throw new InvalidOperationException("Nie udało się " + operation + (response == null ? "." : " (kod HTTP " + (int)response.StatusCode + ").") + (string.IsNullOrWhiteSpace(detail) ? "" : "\r\n\r\n" + detail));
             }
+        }
+        /// <summary>
+        /// An answer of 400, 401, 403, 422 or 429 to invoices/add is a refused write; the OAuth
+        /// path of the OSS edition applies the same rule.
+        /// </summary>
+        internal static bool IsRejectedWrite(string url, int status)
+        {
+            return url.StartsWith(InvoicesAddUrl, StringComparison.Ordinal) && (status == 400 || status == 401 || status == 403 || status == 422 || status == 429);
         }
         private static void ValidateCredentials(string accessKey, string secretKey, string appKey)
         {

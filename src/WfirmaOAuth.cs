@@ -78,7 +78,7 @@ namespace EppCsvConverter
             ApiExchangeLog.Write(operation, url, xml, status, response, status == 200 ? null : "HTTP " + status);
             if (status == 200) return response;
             // As in WfirmaApi.PostXml, a refused invoice write is told apart from other failures.
-            if (url.Contains("/invoices/add?") && (status == 400 || status == 401 || status == 403 || status == 422 || status == 429))
+            if (WfirmaApi.IsRejectedWrite(url, status))
                 throw new WfirmaWriteRejectedException("wFirma odrzuciła zapis (HTTP " + status + ").");
             if (status == 401 || status == 403) throw new InvalidOperationException("wFirma odrzuciła autoryzację OAuth. Połącz konto ponownie w ustawieniach.");
             throw new InvalidOperationException("Nie udało się " + operation + " (kod HTTP " + status + ").");
