@@ -1119,7 +1119,7 @@ namespace EppCsvConverter
             apiPanel.Visible = isFakturowniaMode;
             localFilterPanel.Visible = inputTypeBox.SelectedIndex == 0 || isMarketplaceMode;
             localTypeFilterLabel.Visible = inputTypeBox.SelectedIndex == 0 || inputTypeBox.SelectedIndex == 3;
-            localTypeFilterBox.Visible = localTypeFilterLabel.Visible;
+            localTypeFilterBox.Visible = inputTypeBox.SelectedIndex == 0 || inputTypeBox.SelectedIndex == 3;
             marketplaceGroupingLabel.Visible = isMarketplaceMode;
             marketplaceGroupingBox.Visible = isMarketplaceMode;
             marketplaceOrderAsInvoice.Visible = isMarketplaceMode;

@@ -85,7 +85,7 @@ namespace EppCsvConverter
                 .OrderBy(r => LicenseProtocol.Str(r, "effectiveDate"), StringComparer.Ordinal).LastOrDefault();
             decimal mid;
             if (rate == null || !decimal.TryParse(LicenseProtocol.Str(rate, "mid"), NumberStyles.Number, CultureInfo.InvariantCulture, out mid)) throw new InvalidOperationException(missing);
-            return "1 " + code + " = " + mid.ToString("0.0000", CultureInfo.GetCultureInfo("pl-PL")) + " PLN\r\nKurs średni NBP z dnia " + LicenseProtocol.Str(rate, "effectiveDate")
+            return "1 " + code + " = " + mid.ToString("0.0000##", CultureInfo.GetCultureInfo("pl-PL")) + " PLN\r\nKurs średni NBP z dnia " + LicenseProtocol.Str(rate, "effectiveDate")
                 + ", tabela " + LicenseProtocol.Str(rate, "no") + " (ostatni dzień roboczy przed " + invoiceDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + ").";
         }
     }

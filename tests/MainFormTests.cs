@@ -53,6 +53,7 @@ namespace KonwerterEppCsv.Tests
                     var tabs = Ui.Get<TabControl>(form, "eppTabs");
                     Assert.Equal(new[] { "Faktury (1)", "Korekty (1)", "Paragony (1)", "Dok. magazynowe (1)", "Pozostałe (1)" }, tabs.TabPages.Cast<TabPage>().Select(p => p.Text));
                     Assert.Equal("Wczytano 5 dokumentów. Wersja EDI++: 1.12.", Status(form));
+                    Assert.True(Ui.Get<CheckedDropDown>(form, "localTypeFilterBox").Visible);
                     var types = Ui.Get<CheckedListBox>(Ui.Get<CheckedDropDown>(form, "localTypeFilterBox"), "list");
                     types.SetItemChecked(types.Items.IndexOf("FS"), false);
                     Ui.Pump(() => tabs.TabPages[0].Text == "Faktury (0)", 3000);

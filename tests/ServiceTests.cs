@@ -163,20 +163,26 @@ namespace KonwerterEppCsv.Tests
         [Fact]
         public void NbpRatesWindowShowsTheLastBusinessDayRateBeforeTheDate()
         {
-            string shown = null;
+            var shown = new List<string>();
             Ui.Run(() =>
             {
                 using (var form = new NbpRatesForm())
                 {
                     form.Show();
                     form.Controls.OfType<DateTimePicker>().Single().Value = new DateTime(2026, 12, 14);
-                    form.Controls.OfType<Button>().Single(b => b.Text == "Pobierz kurs").PerformClick();
                     Label result = form.Controls.OfType<Label>().Last();
-                    Ui.Pump(() => result.Text.Contains("PLN"));
-                    shown = result.Text;
+                    foreach (string code in new[] { "EUR", "HUF" })
+                    {
+                        form.Controls.OfType<ComboBox>().Single().SelectedItem = code;
+                        form.Controls.OfType<Button>().Single(b => b.Text == "Pobierz kurs").PerformClick();
+                        Ui.Pump(() => result.Text.Contains(code + " ="));
+                        shown.Add(result.Text);
+                    }
                 }
             });
-            Assert.Equal("1 EUR = 4,2210 PLN\r\nKurs średni NBP z dnia 2026-12-11, tabela 240/A/NBP/2026 (ostatni dzień roboczy przed 2026-12-14).", shown);
+            Assert.Equal("1 EUR = 4,2210 PLN\r\nKurs średni NBP z dnia 2026-12-11, tabela 240/A/NBP/2026 (ostatni dzień roboczy przed 2026-12-14).", shown[0]);
+            // NBP quotes HUF per 100 units, so its per-unit mid has six decimals.
+            Assert.StartsWith("1 HUF = 0,011213 PLN", shown[1]);
         }
 
         [Fact]
