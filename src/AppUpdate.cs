@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Net.Cache;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -29,14 +28,13 @@ namespace EppCsvConverter
         public static Version NormalizeVersion(string text)
         {
             Version parsed;
-            if (!Version.TryParse((text ?? "").Trim().TrimStart('v', 'V'), out parsed)) throw new InvalidDataException("Nieprawidłowy numer wersji w manifeście aktualizacji: „" + text + "”.");
+            if (!Version.TryParse((text ?? "").Trim(), out parsed)) throw new InvalidDataException("Nieprawidłowy numer wersji w manifeście aktualizacji: „" + text + "”.");
             return new Version(parsed.Major, parsed.Minor, Math.Max(0, parsed.Build), Math.Max(0, parsed.Revision));
         }
 
         public static WebRequest CreateRequest(Uri address)
         {
             WebRequest request = WebRequest.Create(address);
-            request.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
             request.Timeout = 30000;
             var http = request as HttpWebRequest;
             if (http != null) { http.UserAgent = "Miladex-Konwerter/" + DisplayVersion(Assembly.GetExecutingAssembly().GetName().Version); http.ReadWriteTimeout = 30000; }
@@ -83,7 +81,7 @@ namespace EppCsvConverter
                 Process.Start(new ProcessStartInfo(target, "--finish-miladex-update " + Quote(stage)) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(target) });
                 return 0;
             }
-            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is System.ComponentModel.Win32Exception) { return 1; }
+            catch (Exception ex) { if (!(ex is IOException || ex is UnauthorizedAccessException || ex is System.ComponentModel.Win32Exception)) throw; return 1; }
         }
 
         /// <summary>

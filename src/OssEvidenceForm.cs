@@ -32,7 +32,7 @@ namespace EppCsvConverter
             {
                 OssEvidence entry = evidence != null && evidence.Length > i && evidence[i] != null ? evidence[i] : new OssEvidence("", i, "");
                 int top = 74 + i * 40, index = i;
-                codes[i].SetBounds(20, top, 75, 28); codes[i].Text = entry.Code; codes[i].MaxLength = 5;
+                codes[i].SetBounds(20, top, 75, 28); codes[i].Text = entry.Code;
                 sources[i].SetBounds(110, top, 175, 28); sources[i].DropDownStyle = ComboBoxStyle.DropDownList; sources[i].Items.AddRange(Sources);
                 sources[i].SelectedIndex = entry.Source >= 0 && entry.Source < Sources.Length ? entry.Source : 0;
                 texts[i].SetBounds(300, top, 300, 28); texts[i].Text = entry.Text;
@@ -46,7 +46,7 @@ namespace EppCsvConverter
             save.Click += delegate
             {
                 var result = new OssEvidence[2];
-                for (int i = 0; i < 2; i++) result[i] = new OssEvidence(codes[i].Text.Trim().ToUpperInvariant(), sources[i].SelectedIndex, sources[i].SelectedIndex == 2 ? texts[i].Text.Trim() : "");
+                for (int i = 0; i < 2; i++) result[i] = new OssEvidence(codes[i].Text.Trim(), sources[i].SelectedIndex, sources[i].SelectedIndex == 2 ? texts[i].Text.Trim() : "");
                 try { OssEvidence.Validate(result); }
                 catch (InvalidOperationException ex) { MessageBox.Show(this, ex.Message, "Dowody OSS", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
                 Evidence = result;

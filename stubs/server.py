@@ -9,6 +9,7 @@ calls the program makes, doing the work from the data files in stubs/data and st
   /nbp/exchangerates/rates/a/CODE/FROM/TO/   NBP table A mid rates from data/nbp_rates.csv
   /updates/manifest.json      a manifest for the newest build placed in stubs/updates
 Usage: python3 stubs/server.py --port N   (0 picks a free port; the first line printed names it)
+       [--end-with-stdin]   (ends when its standard input closes, as the tests start it)
 Standard library only. Invoices added to wFirma are kept in memory until the server stops.
 """
 import argparse
@@ -18,6 +19,7 @@ import hashlib
 import json
 import os
 import re
+import sys
 import threading
 import xml.etree.ElementTree as ET
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
@@ -37,7 +39,7 @@ def read_csv(name):
 ACCOUNTS = json.load(open(os.path.join(DATA, "accounts.json"), encoding="utf-8"))
 COMPANIES = read_csv("wfirma_companies.csv")
 VAT_CODES = [dict(zip(["country_id", "country_name", "country_code", "id", "code", "rate"], row))
-             for row in csv.reader(open(os.path.join(DATA, "wfirma_vat_codes.csv"), encoding="utf-8"), delimiter=";")][1:]
+             for row in csv.reader(open(os.path.join(HERE, "..", "src", "WfirmaVatMatrix.csv"), encoding="utf-8"), delimiter=";")][1:]
 DOCUMENTS = read_csv("fakturownia_invoices.csv")
 RATES = read_csv("nbp_rates.csv")
 STORE = {"next_id": 70001, "invoices": []}
@@ -152,19 +154,17 @@ def month_start(day, shift=0):
 
 def period_range(query):
     today = datetime.date.today()
-    period = query.get("period", ["all"])[0]
+    period = query.get("period", [""])[0]
     if period == "this_month":
         return month_start(today), month_start(today, 1) - datetime.timedelta(1)
     if period == "last_month":
         return month_start(today, -1), month_start(today) - datetime.timedelta(1)
     if period == "this_year":
         return datetime.date(today.year, 1, 1), datetime.date(today.year, 12, 31)
-    if period == "last_year":
-        return datetime.date(today.year - 1, 1, 1), datetime.date(today.year - 1, 12, 31)
     if period == "more":
         return (datetime.date.fromisoformat(query.get("date_from", ["1900-01-01"])[0]),
                 datetime.date.fromisoformat(query.get("date_to", ["2999-12-31"])[0]))
-    return datetime.date.min, datetime.date.max
+    raise ValueError(period)
 
 
 def document_json(row, seller, positions):
@@ -301,10 +301,13 @@ def main():
     parser = argparse.ArgumentParser(description=__doc__.splitlines()[0])
     parser.add_argument("--port", type=int, default=8765)
     parser.add_argument("--updates", default=UPDATES, help="folder holding newer builds (default stubs/updates)")
+    parser.add_argument("--end-with-stdin", action="store_true", help="end when standard input closes")
     options = parser.parse_args()
     UPDATES = options.updates
     server = ThreadingHTTPServer(("127.0.0.1", options.port), Handler)
     print("listening on http://127.0.0.1:%d/" % server.server_address[1], flush=True)
+    if options.end_with_stdin:
+        threading.Thread(target=lambda: (sys.stdin.read(), server.shutdown()), daemon=True).start()
     server.serve_forever()
 
 

@@ -31,8 +31,7 @@ namespace KonwerterEppCsv.Tests
         public void EppLoadRejectsAnUnsupportedVersion()
         {
             string path = Path.Combine(Sandbox.NewFolder(), "old.epp");
-            File.WriteAllBytes(path, File.ReadAllBytes(Sandbox.Data("sample.epp")).Select(b => b).ToArray());
-            File.WriteAllText(path, File.ReadAllText(path, Encoding.GetEncoding(1250)).Replace("\"1.12\"", "\"1.10\""), Encoding.GetEncoding(1250));
+            File.WriteAllText(path, File.ReadAllText(Sandbox.Data("sample.epp"), Encoding.GetEncoding(1250)).Replace("\"1.12\"", "\"1.10\""), Encoding.GetEncoding(1250));
             var error = Assert.Throws<InvalidDataException>(() => EppConverter.Load(path));
             Assert.Contains("Wykryta wersja: 1.10", error.Message);
         }

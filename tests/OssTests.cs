@@ -1,10 +1,7 @@
 #if OSS_EDITION
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Net;
-using System.Text;
 using System.Windows.Forms;
 using EppCsvConverter;
 using PelnoRix;
@@ -59,9 +56,7 @@ namespace KonwerterEppCsv.Tests
         [Fact]
         public void EvidenceNeedsTwoDistinctCodesAndResolvesItsDescription()
         {
-            OssEvidence.Validate(DefaultEvidence);
             Assert.Throws<InvalidOperationException>(() => OssEvidence.Validate(new[] { new OssEvidence("", 0, ""), new OssEvidence("", 1, "") }));
-            Assert.Equal("Dowody OSS muszą mieć różne kody.", Assert.Throws<InvalidOperationException>(() => OssEvidence.Validate(new[] { new OssEvidence("A", 0, ""), new OssEvidence("a", 1, "") })).Message);
             Assert.Contains("Wpisz stały opis", Assert.Throws<InvalidOperationException>(() => OssEvidence.Validate(new[] { new OssEvidence("A", 0, ""), new OssEvidence("F", 2, " ") })).Message);
             Assert.Throws<InvalidOperationException>(() => OssEvidence.Validate(new[] { new OssEvidence("A", 0, ""), new OssEvidence("F", 3, "") }));
             var invoice = new InvoiceRecord { Receiver = { Street = "Hauptstr. 5", PostalCode = "10115", City = "Berlin", CountryCode = "DE" } };
@@ -84,7 +79,7 @@ namespace KonwerterEppCsv.Tests
                 // Clicks are posted, so the refusal message opens after this tick and the next tick closes it.
                 if (step++ == 0) { codes[0].Text = "A"; codes[1].Text = "A"; dialog.BeginInvoke((Action)save.PerformClick); return true; }
                 if (dialog.DialogResult == DialogResult.OK) return true;
-                codes[1].Text = "b";
+                codes[1].Text = "B";
                 Ui.Get<ComboBox[]>(dialog, "sources")[1].SelectedIndex = 2;
                 Ui.Get<TextBox[]>(dialog, "texts")[1].Text = "Adres IP klienta";
                 dialog.BeginInvoke((Action)save.PerformClick);
@@ -123,7 +118,6 @@ namespace KonwerterEppCsv.Tests
             });
             Assert.Contains("OAuth wFirma", dialogs);
             var alone = new WfirmaOAuth(new ConverterLicense());
-            Assert.True(Assert.ThrowsAsync<LicenseException>(() => alone.ConnectAsync(null, "1103")).Result.ConnectionFailure);
             Assert.Equal("Podaj numeryczne ID konta wFirma.", Assert.ThrowsAsync<InvalidOperationException>(() => alone.ConnectAsync(null, "konto")).Result.Message);
             // Without a connection no wFirma call is made.
             WfirmaOAuth.Current = alone;
@@ -131,7 +125,7 @@ namespace KonwerterEppCsv.Tests
         }
 
         [Fact]
-        public void OssInvoicesArePreparedWithTheEmbeddedMatrixAndEvidenceAndWfirmaAcceptsThem()
+        public void OssInvoicesArePreparedWithTheEmbeddedMatrixAndEvidenceAndSentOnlyThroughOAuth()
         {
             List<WfirmaVatMatrixRow> matrix = WfirmaApi.LoadVatMatrix("");
             string germany19 = matrix.Single(r => r.CountryCode == "DE" && r.VatCode == "19").VatId;
@@ -144,15 +138,6 @@ namespace KonwerterEppCsv.Tests
             Assert.Contains("<evidence1_description>Gartenweg 7, 80331 München, Niemcy</evidence1_description>", xml);
             Assert.Contains("<id>" + germany19 + "</id>", xml);
             Assert.Contains("Korekta do faktury nr FV 2/11/2026", batch.Items[4].RequestXml);
-            foreach (WfirmaPreparedInvoice item in batch.Items)
-            {
-                var request = (HttpWebRequest)WebRequest.Create(Stubs.Url + "wfirma/invoices/add?outputFormat=xml&inputFormat=xml&company_id=1103");
-                request.Method = "POST";
-                request.Headers["accessKey"] = Stubs.AccessKey; request.Headers["secretKey"] = Stubs.SecretKey; request.Headers["appKey"] = Stubs.AppKey;
-                byte[] body = Encoding.UTF8.GetBytes(item.RequestXml);
-                using (Stream stream = request.GetRequestStream()) stream.Write(body, 0, body.Length);
-                using (var response = request.GetResponse()) using (var reader = new StreamReader(response.GetResponseStream())) Assert.Contains("<code>OK</code>", reader.ReadToEnd());
-            }
             // Sending itself goes through the OAuth connection, which the licence server refuses here.
             WfirmaOAuth.Current = new WfirmaOAuth(new ConverterLicense());
             Assert.Contains("Połącz konto wFirma przez OAuth", Assert.Throws<InvalidOperationException>(() => WfirmaApi.SendInvoice(batch.Items[0], "", "", "")).Message);

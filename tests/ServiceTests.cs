@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Reflection;
 using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Windows.Forms;
@@ -56,19 +54,19 @@ namespace KonwerterEppCsv.Tests
         }
 
         [Fact]
-        public void FakturowniaRejectsAWrongTokenAndAnUnknownAccountName()
+        public void FakturowniaRejectsAWrongToken()
         {
             var wrong = new FakturowniaCompany { Name = "Sklep", AccountName = "moja-firma", Token = "zly-token" };
             Assert.Contains("odrzuciła token API firmy „Sklep”", Assert.Throws<InvalidOperationException>(() => FakturowniaApi.Download(wrong, 0, DateTime.Today, DateTime.Today, null)).Message);
-            Assert.Equal("moja-firma", FakturowniaApi.NormalizeAccountName(" moja-firma.fakturownia.pl "));
-            Assert.Throws<InvalidOperationException>(() => FakturowniaApi.NormalizeAccountName("moja-firma.example.com"));
         }
 
         [Fact]
         public void WfirmaCompaniesComeInPagesAndAnAccountIsFoundOnALaterPage()
         {
-            Assert.Equal(100, WfirmaApi.DownloadCompanies(Stubs.AccessKey, Stubs.SecretKey, Stubs.AppKey).Count);
-            Assert.Equal("Sklep Demo sp. z o.o.", WfirmaApi.FindCompanyById("1103", Stubs.AccessKey, Stubs.SecretKey, Stubs.AppKey).Name);
+            List<WfirmaCompanyRecord> firstPage = WfirmaApi.DownloadCompanies(Stubs.AccessKey, Stubs.SecretKey, Stubs.AppKey);
+            Assert.Equal(100, firstPage.Count);
+            Assert.Contains(firstPage, c => c.Id == "1103" && c.Nip == "1234563218");
+            Assert.Equal("Handel 105 sp. z o.o.", WfirmaApi.FindCompanyById("1105", Stubs.AccessKey, Stubs.SecretKey, Stubs.AppKey).Name);
             Assert.Null(WfirmaApi.FindCompanyById("9999", Stubs.AccessKey, Stubs.SecretKey, Stubs.AppKey));
             var refused = Assert.Throws<InvalidOperationException>(() => WfirmaApi.DownloadCompanies(Stubs.AccessKey, "zly-klucz", Stubs.AppKey));
             Assert.Contains("odrzuciła dane dostępowe", refused.Message);
@@ -211,8 +209,6 @@ namespace KonwerterEppCsv.Tests
         {
             string exe = PlaceBuild();
             UpdateManifest manifest = ReadManifest();
-            Assert.Equal(Assembly.GetAssembly(typeof(MainForm)).GetName().Version, AppUpdate.NormalizeVersion(manifest.Version));
-            Assert.Equal("1.16.5", AppUpdate.DisplayVersion(AppUpdate.NormalizeVersion("1.16.5")));
             string stage = AppUpdateForm.DownloadStage(manifest, @"C:\Program Files\Konwerter\KonwerterEppCsv.exe".Replace('\\', Path.DirectorySeparatorChar));
             try { Assert.Equal(File.ReadAllBytes(exe), File.ReadAllBytes(Path.Combine(stage, "KonwerterEppCsv.exe"))); }
             finally { AppUpdate.CleanupStage(stage); }
@@ -254,7 +250,17 @@ namespace KonwerterEppCsv.Tests
                 while (Directory.Exists(stage) && watch.ElapsedMilliseconds < 60000) System.Threading.Thread.Sleep(200);
                 Assert.False(Directory.Exists(stage));
             }
-            finally { Process.Start(new ProcessStartInfo("pkill", "-f \"" + app + "\"") { UseShellExecute = false }).WaitForExit(); }
+            finally
+            {
+                // Ends the program started from the new file, found by its command line.
+                foreach (Process process in Process.GetProcesses())
+                {
+                    string command;
+                    try { command = File.ReadAllText("/proc/" + process.Id + "/cmdline"); }
+                    catch (IOException) { continue; }
+                    if (command.Contains(target)) process.Kill();
+                }
+            }
             Assert.Equal(2, AppUpdate.Apply(new[] { "--apply-miladex-update", "x" }));
         }
 

@@ -13,17 +13,20 @@ using System.Windows.Forms;
 namespace KonwerterEppCsv.Tests
 {
     /// <summary>
-    /// Keeps settings, licence, logs and DPAPI keys of the tests in a temporary folder.
+    /// Keeps settings, licence, logs and DPAPI keys of the tests in a temporary folder, which a
+    /// shell removes once the test host ends and its standard input closes, also when the host
+    /// is killed.
     /// </summary>
     internal static class Sandbox
     {
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "konwerter-tests-" + Guid.NewGuid().ToString("N"));
+        // Held for the whole run: its standard input closes only when the test host ends.
+        private static readonly Process Remover = Process.Start(new ProcessStartInfo("sh", "-c 'cat >/dev/null; rm -rf \"$0\"' \"" + Root + "\"") { UseShellExecute = false, RedirectStandardInput = true });
 
         static Sandbox()
         {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
-            AppDomain.CurrentDomain.ProcessExit += delegate { try { Directory.Delete(Root, true); } catch (IOException) { } };
         }
 
         public static void Ensure() { }
@@ -46,19 +49,20 @@ namespace KonwerterEppCsv.Tests
     }
 
     /// <summary>
-    /// Starts stubs/server.py once for the test run and points the program's settings at it.
+    /// Starts stubs/server.py once for the test run and points the program's settings at it. The
+    /// server ends when its standard input, held by the test host, closes.
     /// </summary>
     internal static class Stubs
     {
         public static readonly string Updates = Sandbox.NewFolder();
+        private static Process server;
         public static readonly string Url = Start();
         public const string AccessKey = "demo-access-key", SecretKey = "demo-secret-key", AppKey = "demo-app-key";
 
         private static string Start()
         {
-            var server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Sandbox.RepositoryRoot(), "stubs", "server.py") + "\" --port 0 --updates \"" + Updates + "\"")
-            { UseShellExecute = false, RedirectStandardOutput = true });
-            AppDomain.CurrentDomain.ProcessExit += delegate { try { server.Kill(); } catch (InvalidOperationException) { } };
+            server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Sandbox.RepositoryRoot(), "stubs", "server.py") + "\" --port 0 --end-with-stdin --updates \"" + Updates + "\"")
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true });
             string url = server.StandardOutput.ReadLine().Replace("listening on ", "").Trim();
             Environment.SetEnvironmentVariable("KONWERTER_WFIRMA_URL", url + "wfirma/");
             Environment.SetEnvironmentVariable("KONWERTER_FAKTUROWNIA_URL", url + "fakturownia/{0}/");
