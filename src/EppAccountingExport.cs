@@ -227,7 +227,6 @@ namespace EppCsvConverter {
             record[46] = Q(currency); record[47] = Amount(rate); record[54] = row.Transaction;
             record[59] = Q(First(row.Contractor.Country, CountryName(country)), 50); record[60] = Q(ValidCode(country) ? First(EuPrefix(country), country) : "");
             if (!original) {
-                record[24] = invoice.VatBreakdown.Count().ToString(Invariant);
                 record[53] = row.Transaction == "1" ? "1" : "0";
                 record[61] = !Missing(row.Contractor.Nip) && country != "PL" && VatValidationEngine.IsEuCountry(country) ? "1" : "0";
             }
@@ -273,6 +272,8 @@ namespace EppCsvConverter {
                 if (row.Transaction == "23" && rateValue >= 0) foreignRates[country + "|" + rateSymbol] = new[] { Q(rateSymbol), Amount(rateValue), VatValidationEngine.IsStandardRate(country, rateValue) ? "1" : "0", Q(CountryName(country)), Q(EuPrefix(country)), Q(country) };
             }
             record[27] = Amount(net); record[28] = Amount(vat); record[29] = Amount(gross); if (!original) record[36] = Amount(gross);
+            // New headers count the written content lines, not the warehouse rows skipped above.
+            if (!original) record[24] = items.Count.ToString(Invariant);
             // Numeric fields pass through unquoted. Text fields are quoted through RequoteHeader.
             output.AppendLine().AppendLine("[NAGLOWEK]"); WriteRow(output, record.Select((value, index) => HeaderNumberFields.Contains(index) ? value : RequoteHeader(value, index, original)));
             output.AppendLine().AppendLine("[ZAWARTOSC]"); foreach (var item in items) WriteRow(output, item);

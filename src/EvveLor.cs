@@ -254,5 +254,6 @@ namespace EppCsvConverter
         public bool VatAvailable = true;
         public bool GrossAvailable = true;
         public bool AutoAssigned;
+        public bool AmountsAutoAssigned;
     }
 }

@@ -702,35 +702,41 @@ namespace EppCsvConverter
                 if (!File.Exists(path)) return;
                 foreach (string line in File.ReadAllLines(path, Encoding.UTF8))
                 {
-                    // Splits only at the first '=', because Base64 values end with '=' padding.
-                    string[] parts = line.Split(new[] { '=' }, 2);
-                    if (parts.Length != 2) continue;
-                    if (parts[0].Equals("DateOrder", StringComparison.OrdinalIgnoreCase)) dateOrder = EppConverter.NormalizeDateOrder(parts[1]);
-                    else if (parts[0].Equals("DateSeparator", StringComparison.OrdinalIgnoreCase)) dateSeparator = EppConverter.NormalizeDateSeparator(parts[1]);
-                    else if (parts[0].Equals("UserNip", StringComparison.OrdinalIgnoreCase)) userNip = parts[1].Trim();
-                    else if (!OssEdition.Enabled && parts[0].Equals("WfirmaAppKey", StringComparison.OrdinalIgnoreCase)) wfirmaAppKey = UnprotectToken(parts[1]);
-                    else if (parts[0].Equals("WfirmaAccessKey", StringComparison.OrdinalIgnoreCase)) wfirmaAccessKey = UnprotectToken(parts[1]);
-                    else if (parts[0].Equals("WfirmaSecretKey", StringComparison.OrdinalIgnoreCase)) wfirmaSecretKey = UnprotectToken(parts[1]);
-                    else if (parts[0].Equals("WfirmaAccountId", StringComparison.OrdinalIgnoreCase)) wfirmaAccountId = parts[1].Trim();
-                    else if (parts[0].Equals("NonEuVatMode", StringComparison.OrdinalIgnoreCase)) nonEuAsExport = !parts[1].Equals("DOMESTIC23", StringComparison.OrdinalIgnoreCase);
-                    else if (parts[0].Equals("WfirmaCompany", StringComparison.OrdinalIgnoreCase))
+                    // A line that cannot be decrypted or decoded is skipped, so the lines after it
+                    // still load.
+                    try
                     {
-                        string[] values = parts[1].Split('|');
-                        // Company lines need at least seven fields. An eighth field holds the SME
-                        // country list, which is empty when absent.
-                        if (values.Length >= 7) wfirmaCompanies.Add(new WfirmaCompanyRecord { Id = DecodeSetting(values[0]), Name = DecodeSetting(values[1]), Nip = DecodeSetting(values[2]), Tax = DecodeSetting(values[3]), VatPayer = values[4] == "1", Oss = values[5] == "1", Sme = values[6] == "1", SmeCountryCodes = values.Length >= 8 ? VatValidationEngine.NormalizeCountryCodeList(DecodeSetting(values[7])) : "" });
-                    }
-                    else if (parts[0].Equals("FakturowniaCompany", StringComparison.OrdinalIgnoreCase))
-                    {
-                        string[] values = parts[1].Split('|');
-                        if (values.Length == 3)
+                        // Splits only at the first '=', because Base64 values end with '=' padding.
+                        string[] parts = line.Split(new[] { '=' }, 2);
+                        if (parts.Length != 2) continue;
+                        if (parts[0].Equals("DateOrder", StringComparison.OrdinalIgnoreCase)) dateOrder = EppConverter.NormalizeDateOrder(parts[1]);
+                        else if (parts[0].Equals("DateSeparator", StringComparison.OrdinalIgnoreCase)) dateSeparator = EppConverter.NormalizeDateSeparator(parts[1]);
+                        else if (parts[0].Equals("UserNip", StringComparison.OrdinalIgnoreCase)) userNip = parts[1].Trim();
+                        else if (!OssEdition.Enabled && parts[0].Equals("WfirmaAppKey", StringComparison.OrdinalIgnoreCase)) wfirmaAppKey = UnprotectToken(parts[1]);
+                        else if (parts[0].Equals("WfirmaAccessKey", StringComparison.OrdinalIgnoreCase)) wfirmaAccessKey = UnprotectToken(parts[1]);
+                        else if (parts[0].Equals("WfirmaSecretKey", StringComparison.OrdinalIgnoreCase)) wfirmaSecretKey = UnprotectToken(parts[1]);
+                        else if (parts[0].Equals("WfirmaAccountId", StringComparison.OrdinalIgnoreCase)) wfirmaAccountId = parts[1].Trim();
+                        else if (parts[0].Equals("NonEuVatMode", StringComparison.OrdinalIgnoreCase)) nonEuAsExport = !parts[1].Equals("DOMESTIC23", StringComparison.OrdinalIgnoreCase);
+                        else if (parts[0].Equals("WfirmaCompany", StringComparison.OrdinalIgnoreCase))
                         {
-                            var company = new FakturowniaCompany { Name = DecodeSetting(values[0]), AccountName = DecodeSetting(values[1]), Token = UnprotectToken(values[2]) };
-                            // Incomplete Fakturownia entries are dropped instead of being loaded
-                            // half-filled.
-                            if (!string.IsNullOrWhiteSpace(company.Name) && !string.IsNullOrWhiteSpace(company.AccountName) && !string.IsNullOrWhiteSpace(company.Token)) companies.Add(company);
+                            string[] values = parts[1].Split('|');
+                            // Company lines need at least seven fields. An eighth field holds the SME
+                            // country list, which is empty when absent.
+                            if (values.Length >= 7) wfirmaCompanies.Add(new WfirmaCompanyRecord { Id = DecodeSetting(values[0]), Name = DecodeSetting(values[1]), Nip = DecodeSetting(values[2]), Tax = DecodeSetting(values[3]), VatPayer = values[4] == "1", Oss = values[5] == "1", Sme = values[6] == "1", SmeCountryCodes = values.Length >= 8 ? VatValidationEngine.NormalizeCountryCodeList(DecodeSetting(values[7])) : "" });
+                        }
+                        else if (parts[0].Equals("FakturowniaCompany", StringComparison.OrdinalIgnoreCase))
+                        {
+                            string[] values = parts[1].Split('|');
+                            if (values.Length == 3)
+                            {
+                                var company = new FakturowniaCompany { Name = DecodeSetting(values[0]), AccountName = DecodeSetting(values[1]), Token = UnprotectToken(values[2]) };
+                                // Incomplete Fakturownia entries are dropped instead of being loaded
+                                // half-filled.
+                                if (!string.IsNullOrWhiteSpace(company.Name) && !string.IsNullOrWhiteSpace(company.AccountName) && !string.IsNullOrWhiteSpace(company.Token)) companies.Add(company);
+                            }
                         }
                     }
+                    catch { }
                 }
             }
             catch { dateOrder = "DMY"; dateSeparator = "."; }

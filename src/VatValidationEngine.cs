@@ -98,16 +98,19 @@ namespace EppCsvConverter {
             // filled in and the OSS rate check is skipped.
             var expected = ExpectedRate(company, invoice.Receiver.CountryCode, nonEuAsExport);
             foreach (var totals in invoice.VatBreakdown) {
-                // Amounts this engine filled in on an earlier run are cleared first, so a later
-                // run with other company settings or another receiver country recomputes them from
-                // gross instead of keeping the old guess.
+                // A rate and amounts this engine filled in on an earlier run are cleared first, so
+                // a later run with other company settings or another receiver country recomputes
+                // them from gross instead of keeping the old guess. Source net and VAT stay.
                 if (totals.AutoAssigned) {
                     totals.Rate = "";
-                    totals.Net = 0m;
-                    totals.Vat = 0m;
-                    totals.NetAvailable = false;
-                    totals.VatAvailable = false;
+                    if (totals.AmountsAutoAssigned) {
+                        totals.Net = 0m;
+                        totals.Vat = 0m;
+                        totals.NetAvailable = false;
+                        totals.VatAvailable = false;
+                    }
                     totals.AutoAssigned = false;
+                    totals.AmountsAutoAssigned = false;
                 }
                 if (string.IsNullOrWhiteSpace(totals.Rate) && totals.GrossAvailable && !string.IsNullOrWhiteSpace(expected)) AssignRateAndAmounts(totals, expected);
                 ValidateAmounts(totals, errors, warnings);
@@ -138,6 +141,9 @@ namespace EppCsvConverter {
 
         private static void AssignRateAndAmounts(VatTotals totals, string rate) {
             totals.Rate = rate;
+            totals.AutoAssigned = true;
+            // Net and VAT given by the source are kept, so they are checked against the rate.
+            if (totals.NetAvailable && totals.VatAvailable) return;
             decimal numeric;
             if (TryNumericRate(rate, out numeric) && numeric != 0m) {
                 // Back-calculates from gross, e.g. 123.00 at 23% gives net 123 / 1.23 = 100.00.
@@ -151,7 +157,7 @@ namespace EppCsvConverter {
             }
             totals.NetAvailable = true;
             totals.VatAvailable = true;
-            totals.AutoAssigned = true;
+            totals.AmountsAutoAssigned = true;
         }
 
         private static void ValidateAmounts(VatTotals totals, List<string> errors, List<string> warnings) {

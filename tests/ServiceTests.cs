@@ -151,6 +151,13 @@ namespace KonwerterEppCsv.Tests
             // A missing rate is filled from the receiver's country and the net is worked out from gross.
             Assert.Equal("19%", missing.VatBreakdown[0].Rate);
             Assert.Equal(100.00m, missing.VatBreakdown[0].Net);
+            // Net and VAT given without a rate stay: they are checked against the filled-in rate
+            // and survive a later run without a client.
+            var given = (InvoiceRecord)Ui.Call(typeof(Program), "VatTestInvoice", "DE", "", 100m, 10m, 110m, true);
+            VatValidationEngine.Apply(new[] { given }, oss, true);
+            Assert.Equal("BŁĄD — kwota VAT nie odpowiada stawce 19%", given.ValidationMessage);
+            VatValidationEngine.Apply(new[] { given }, null, true);
+            Assert.Equal(new[] { 100m, 10m }, new[] { given.VatBreakdown[0].Net, given.VatBreakdown[0].Vat });
             bool anyNip;
             var clients = new[] { new WfirmaCompanyRecord { Id = "1", Nip = "1234563218" }, new WfirmaCompanyRecord { Id = "2", Nip = "5260001246" } };
             var sale = ApiTestInvoice("FV 1", "PL", "23%", 1m, 0.23m, 1.23m);
