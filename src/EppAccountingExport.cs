@@ -17,7 +17,7 @@ namespace EppCsvConverter {
         /// </summary>
         private static readonly HashSet<int> HeaderNumberFields = new HashSet<int>(new[] { 1, 2, 3, 8, 21, 22, 23, 24, 25, 27, 28, 29, 30, 32, 34, 35, 36, 37, 38, 39, 40, 44, 45, 47, 52, 53, 54, 56, 58, 61 });
         /// <summary>
-        /// Header indexes already quoted by Q in WriteDocument, with a length limit where one
+        /// Header indexes already quoted by Quote in WriteDocument, with a length limit where one
         /// applies.
         /// </summary>
         private static readonly HashSet<int> FormattedHeaderText = new HashSet<int>(new[] { 0, 6, 7, 12, 13, 14, 15, 16, 17, 20, 46, 59, 60 });
@@ -141,14 +141,14 @@ namespace EppCsvConverter {
             // The INFO line starts from the first row's source data. Only fields not assigned
             // below keep their values.
             var header = CopyFields(Rows[0].Invoice.EppInfo, 24);
-            header[0] = Q(Version, int.MaxValue); header[1] = "0"; header[2] = "1250"; header[3] = Q("Miladex Konwerter", int.MaxValue);
-            header[4] = Q(First(header[4], NormalizeNip(Sender.Nip)), 20); header[5] = Q(Sender.Name, 40); header[6] = Q(Sender.Name, 80);
-            header[7] = Q(Sender.City, 30); header[8] = Q(PostalCode(Sender.PostalCode), int.MaxValue); header[9] = Q(Sender.Street, 50);
-            header[10] = Q(NormalizeNip(Sender.Nip), 13);
-            for (int i = 11; i <= 14; i++) header[i] = Q(header[i], int.MaxValue);
-            header[15] = "0"; header[16] = ""; header[17] = ""; header[18] = Q("Miladex", int.MaxValue);
-            header[19] = Date(DateTime.Today); header[20] = Q(CountryName(senderCountry), int.MaxValue); header[21] = Q(EuPrefix(senderCountry), int.MaxValue);
-            header[22] = Q(header[22], int.MaxValue);
+            header[0] = Quote(Version); header[1] = "0"; header[2] = "1250"; header[3] = Quote("Miladex Konwerter");
+            header[4] = Quote(First(header[4], NormalizeNip(Sender.Nip)), 20); header[5] = Quote(Sender.Name, 40); header[6] = Quote(Sender.Name, 80);
+            header[7] = Quote(Sender.City, 30); header[8] = Quote(PostalCode(Sender.PostalCode)); header[9] = Quote(Sender.Street, 50);
+            header[10] = Quote(NormalizeNip(Sender.Nip), 13);
+            for (int i = 11; i <= 14; i++) header[i] = Quote(header[i]);
+            header[15] = "0"; header[16] = ""; header[17] = ""; header[18] = Quote("Miladex");
+            header[19] = Date(DateTime.Today); header[20] = Quote(CountryName(senderCountry)); header[21] = Quote(EuPrefix(senderCountry));
+            header[22] = Quote(header[22]);
             // An existing value is kept. Otherwise it defaults to "0".
             header[23] = First(header[23], "0");
             output.AppendLine("[INFO]"); WriteRow(output, header);
@@ -210,22 +210,22 @@ namespace EppCsvConverter {
             // An original header is kept field by field. Only the fields assigned below are
             // overwritten.
             var record = CopyFields(invoice.EppHeader, 62);
-            record[0] = Q(row.Type);
+            record[0] = Quote(row.Type);
             if (!original) {
                 // Numeric flags start at "0" for new headers. The assignments after the loop then
                 // set the few non-zero defaults.
                 foreach (int index in new[] { 1, 2, 25, 30, 32, 35, 38, 39, 40, 43, 44, 45, 52, 53, 56, 58, 61 }) record[index] = "0";
-                record[1] = "1"; record[3] = sequence.ToString(Invariant); record[11] = Q(NormalizeNip(row.Contractor.Nip), 20); record[18] = Q("Sprzedaż");
+                record[1] = "1"; record[3] = sequence.ToString(Invariant); record[11] = Quote(NormalizeNip(row.Contractor.Nip), 20); record[18] = Quote("Sprzedaż");
             }
-            record[6] = Q(number); record[7] = Q(correctedNumber); record[8] = Date(ParseDate(row.CorrectedDate));
-            record[12] = Q(First(row.Contractor.Name, "Osoba fizyczna"), 40);
-            record[13] = Q(First(row.Contractor.Name, "Osoba fizyczna"), 255);
-            record[14] = Q(row.Contractor.City, 30); record[15] = Q(PostalCode(row.Contractor.PostalCode));
-            record[16] = Q(Missing(row.Contractor.Street) ? "" : row.Contractor.Street, 50);
-            record[17] = Q(row.Contractor.Nip, 20); record[20] = Q(issuePlace, 30);
+            record[6] = Quote(number); record[7] = Quote(correctedNumber); record[8] = Date(ParseDate(row.CorrectedDate));
+            record[12] = Quote(First(row.Contractor.Name, "Osoba fizyczna"), 40);
+            record[13] = Quote(First(row.Contractor.Name, "Osoba fizyczna"), 255);
+            record[14] = Quote(row.Contractor.City, 30); record[15] = Quote(PostalCode(row.Contractor.PostalCode));
+            record[16] = Quote(Missing(row.Contractor.Street) ? "" : row.Contractor.Street, 50);
+            record[17] = Quote(row.Contractor.Nip, 20); record[20] = Quote(issuePlace, 30);
             record[21] = Date(issueDate); record[22] = Date(saleDate);
-            record[46] = Q(currency); record[47] = Amount(rate); record[54] = row.Transaction;
-            record[59] = Q(First(row.Contractor.Country, CountryName(country)), 50); record[60] = Q(ValidCode(country) ? First(EuPrefix(country), country) : "");
+            record[46] = Quote(currency); record[47] = Amount(rate); record[54] = row.Transaction;
+            record[59] = Quote(First(row.Contractor.Country, CountryName(country)), 50); record[60] = Quote(ValidCode(country) ? First(EuPrefix(country), country) : "");
             if (!original) {
                 record[53] = row.Transaction == "1" ? "1" : "0";
                 record[61] = !Missing(row.Contractor.Nip) && country != "PL" && VatValidationEngine.IsEuCountry(country) ? "1" : "0";
@@ -265,11 +265,11 @@ namespace EppCsvConverter {
                 // A tolerance of 0.02 absorbs rounding in the source amounts, for example 100.01 +
                 // 23.00 against a gross of 123.00.
                 if (Math.Abs(rowNet + rowVat - total.Gross) > 0.02M) throw new InvalidDataException("kwoty netto, VAT i brutto są niespójne.");
-                items.Add(new[] { Q(rateSymbol), Amount(rateValue), Amount(rowNet), Amount(rowVat), Amount(total.Gross) });
+                items.Add(new[] { Quote(rateSymbol), Amount(rateValue), Amount(rowNet), Amount(rowVat), Amount(total.Gross) });
                 net += rowNet; vat += rowVat; gross += total.Gross;
                 // Keyed by country and symbol, so each foreign rate appears once across the whole
                 // file. Negative special codes are never listed.
-                if (row.Transaction == "23" && rateValue >= 0) foreignRates[country + "|" + rateSymbol] = new[] { Q(rateSymbol), Amount(rateValue), VatValidationEngine.IsStandardRate(country, rateValue) ? "1" : "0", Q(CountryName(country)), Q(EuPrefix(country)), Q(country) };
+                if (row.Transaction == "23" && rateValue >= 0) foreignRates[country + "|" + rateSymbol] = new[] { Quote(rateSymbol), Amount(rateValue), VatValidationEngine.IsStandardRate(country, rateValue) ? "1" : "0", Quote(CountryName(country)), Quote(EuPrefix(country)), Quote(country) };
             }
             record[27] = Amount(net); record[28] = Amount(vat); record[29] = Amount(gross); if (!original) record[36] = Amount(gross);
             // New headers count the written content lines, not the warehouse rows skipped above.
@@ -282,7 +282,7 @@ namespace EppCsvConverter {
             // field 29.
             if (invoice.EppJpk != null || invoice.Type == "FP" || row.Transaction == "23") {
                 var jpkRecord = CopyFields(invoice.EppJpk, 31);
-                jpkRecord[0] = Q(number);
+                jpkRecord[0] = Quote(number);
                 for (int i = 1; i < jpkRecord.Length; i++) jpkRecord[i] = First(jpkRecord[i], "0");
                 if (invoice.Type == "FP") jpkRecord[28] = "3";
                 if (row.Transaction == "23") jpkRecord[29] = "1";
@@ -293,11 +293,11 @@ namespace EppCsvConverter {
                 // of their own value.
                 var departure = VatValidationEngine.NormalizeCountryCode(row.NeedsDepartureCountry ? DefaultDepartureCountry : row.DepartureCountry);
                 if (!VatValidationEngine.IsEuCountry(departure) || !VatValidationEngine.IsEuCountry(country)) throw new InvalidDataException("dla WSTO podaj kraj rozpoczęcia wysyłki i kraj konsumenta w UE.");
-                wsto.Add(new[] { Q(number), Q(CountryName(departure)), Q(EuPrefix(departure)), Q(departure), Q(CountryName(country)), Q(EuPrefix(country)), Q(country), Q(Field(invoice.EppWsto, 7)) });
+                wsto.Add(new[] { Quote(number), Quote(CountryName(departure)), Quote(EuPrefix(departure)), Quote(departure), Quote(CountryName(country)), Quote(EuPrefix(country)), Quote(country), Quote(Field(invoice.EppWsto, 7)) });
             }
             if (Version == "1.12" && (!Missing(invoice.KsefNumber) || invoice.EppKsef != null)) {
                 var ksefRecord = CopyFields(invoice.EppKsef, 5);
-                ksefRecord[0] = Q(number); ksefRecord[1] = Q(invoice.KsefNumber); ksefRecord[2] = First(ksefRecord[2], "0"); ksefRecord[4] = Q(ksefRecord[4]);
+                ksefRecord[0] = Quote(number); ksefRecord[1] = Quote(invoice.KsefNumber); ksefRecord[2] = First(ksefRecord[2], "0"); ksefRecord[4] = Quote(ksefRecord[4]);
                 ksef.Add(ksefRecord);
             }
         }
@@ -306,17 +306,17 @@ namespace EppCsvConverter {
             // there only for new headers. Any other empty field is written as an empty, unquoted
             // value.
             if (FormattedHeaderText.Contains(index) || (!original && (index == 11 || index == 18))) return value;
-            return Missing(value) ? "" : Q(value);
+            return Missing(value) ? "" : Quote(value);
         }
         private static void WriteSection(StringBuilder output, string section, IEnumerable<string[]> records) {
             // A section with no records is left out entirely, header included.
             if (!records.Any()) return;
-            output.AppendLine().AppendLine("[NAGLOWEK]").AppendLine(Q(section)); output.AppendLine().AppendLine("[ZAWARTOSC]"); foreach (var record in records) WriteRow(output, record);
+            output.AppendLine().AppendLine("[NAGLOWEK]").AppendLine(Quote(section)); output.AppendLine().AppendLine("[ZAWARTOSC]"); foreach (var record in records) WriteRow(output, record);
         }
         private static void WriteRow(StringBuilder output, IEnumerable<string> fields) { output.AppendLine(string.Join(",", fields)); }
         private static string[] CopyFields(string[] source, int length) { var result = new string[length]; for (int i = 0; i < length; i++) result[i] = Field(source, i); return result; }
         internal static string Field(string[] values, int index) { return values != null && values.Length > index ? values[index] ?? "" : ""; }
-        private static string Q(string value, int limit = int.MaxValue) {
+        private static string Quote(string value, int limit = int.MaxValue) {
             // Control characters become spaces so a value cannot break a line. The limit is
             // applied before quotes are doubled, so the result can exceed it.
             string clean = Regex.Replace((value ?? "").Trim(), @"[\x00-\x1F]", " ");
