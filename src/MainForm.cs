@@ -126,7 +126,7 @@ namespace EppCsvConverter
             logs.Click += delegate { using (var form = new ApiLogsForm()) form.ShowDialog(this); };
             eppExportItem.Enabled = false; eppExportItem.Click += ExportEppClicked;
             instructions.Click += delegate { using (var form = new InstructionsForm()) form.ShowDialog(this); };
-            info.Click += delegate { string si = OssEdition.Enabled ? "Autor: Example Software sp. z o.o.\r\nEmail: biuro@vendor.example" : "Autor: Sample Works sp. z o.o.\r\nemail: kontakt@sample.example"; ShowPlannedFeature("Info", "FV OSS - Fakturownia-> wFirma\r\n\r\nWersja: " + VersionLabel() + "\r\n" + license.Summary() + "\r\n\r\n" + si); };
+            info.Click += delegate { string author = OssEdition.Enabled ? "Autor: Example Software sp. z o.o.\r\nEmail: biuro@vendor.example" : "Autor: Sample Works sp. z o.o.\r\nemail: kontakt@sample.example"; ShowInformation("Info", "FV OSS - Fakturownia-> wFirma\r\n\r\nWersja: " + VersionLabel() + "\r\n" + license.Summary() + "\r\n\r\n" + author); };
             settingsMenu.DropDownItems.AddRange(new ToolStripMenuItem[] { wfirma, update, logs, settings });
             if (OssEdition.Enabled) settingsMenu.DropDownItems.Insert(1, new ToolStripMenuItem("Dowody OSS", null, delegate { OpenOssEvidenceSettings(); }));
             help.DropDownItems.AddRange(new ToolStripMenuItem[] { instructions, licenseMenu, info });
@@ -412,7 +412,7 @@ namespace EppCsvConverter
         private void AddApiLabel(string text,int left) { var label=NewLabel(text,left,2,false); apiPanel.Controls.Add(label); }
         private void ConfigureApiDatePicker(DateTimePicker picker,int left) { picker.Format=DateTimePickerFormat.Custom; picker.CustomFormat="yyyy-MM-dd"; picker.Location=new Point(left,25); picker.Size=new Size(120,28); apiPanel.Controls.Add(picker); }
         private void ConfigureApiFilter(ComboBox box,int left,int width) { box.DropDownStyle=ComboBoxStyle.DropDownList; box.Location=new Point(left,25); box.Size=new Size(width,28); box.SelectedIndexChanged += delegate { PopulateGrid(); }; apiPanel.Controls.Add(box); }
-        private void ShowPlannedFeature(string title,string message) { MessageBox.Show(this,message,title,MessageBoxButtons.OK,MessageBoxIcon.Information); }
+        private void ShowInformation(string title,string message) { MessageBox.Show(this,message,title,MessageBoxButtons.OK,MessageBoxIcon.Information); }
 
         private void RegisterLicense()
         {
@@ -424,7 +424,7 @@ namespace EppCsvConverter
                 {
                     Cursor = Cursors.WaitCursor;
                     using (license.Lock()) { license.Register(form.Nip, form.RegisteredCompanyName); }
-                    ShowPlannedFeature("Licencja", license.Summary());
+                    ShowInformation("Licencja", license.Summary());
                 }
                 catch (Exception ex) { ShowError(ex.Message); }
                 finally { Cursor = Cursors.Default; }
@@ -439,7 +439,7 @@ namespace EppCsvConverter
                 {
                     if (interactive) license.Recover();
                     license.Refresh();
-                    if (interactive) ShowPlannedFeature("Licencja", license.Summary());
+                    if (interactive) ShowInformation("Licencja", license.Summary());
                 }
             }
             catch (Exception ex) { if (interactive) ShowError(ex.Message); }
@@ -550,7 +550,7 @@ namespace EppCsvConverter
                         ? "Ustawienia zapisano, ale matryca wFirma nie została odświeżona."
                         : OssEdition.Enabled ? "Zapisano ustawienia." : "Ustawiono format daty: " + EppConverter.GetDateFormatLabel(dateOrder, dateSeparator) + ".";
                 // Success uses SuccessColor, which starts the timer that clears the message.
-                status.ForeColor = string.IsNullOrWhiteSpace(vatMessage) ? Color.FromArgb(19, 120, 75) : Color.FromArgb(180, 45, 45);
+                status.ForeColor = string.IsNullOrWhiteSpace(vatMessage) ? SuccessColor : Color.FromArgb(180, 45, 45);
             }
         }
 
@@ -892,7 +892,7 @@ namespace EppCsvConverter
                     if (interactive)
                     {
                         status.Text = "Program jest aktualny. Zainstalowana wersja: " + current.ToString(3) + ".";
-                        status.ForeColor = Color.FromArgb(19, 120, 75);
+                        status.ForeColor = SuccessColor;
                         MessageBox.Show(this, "Masz aktualną wersję programu: " + current.ToString(3) + ".", "Brak aktualizacji", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     }
                     return;
@@ -1962,7 +1962,7 @@ namespace EppCsvConverter
                         return result.RowCount;
                     })) return;
                     status.Text = "Zapisano " + result.DocumentCount + " dokumentów z Fakturowni.";
-                    status.ForeColor = Color.FromArgb(19, 120, 75);
+                    status.ForeColor = SuccessColor;
                     MessageBox.Show(this, "Zapisano plik CSV:\r\n" + outputFile +
                         "\r\n\r\nDokumenty: " + result.DocumentCount + "\r\nWiersze CSV: " + result.RowCount,
                         "Eksport zakończony", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -1985,7 +1985,7 @@ namespace EppCsvConverter
                         return result.RowCount;
                     })) return;
                     status.Text = "Zapisano " + result.DocumentCount + " dokumentów i " + result.RowCount + " wierszy CSV.";
-                    status.ForeColor = Color.FromArgb(19, 120, 75);
+                    status.ForeColor = SuccessColor;
                     MessageBox.Show(this, "Zapisano plik CSV:\r\n" + outputFile +
                         "\r\n\r\nDokumenty: " + result.DocumentCount + "\r\nWiersze CSV: " + result.RowCount,
                         "Eksport zakończony", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -2018,7 +2018,7 @@ namespace EppCsvConverter
                         return invoicesResult.RowCount + returnsResult.RowCount + transfersResult.RowCount;
                     })) return;
                     status.Text = "Zapisano trzy pliki CSV w wybranym folderze.";
-                    status.ForeColor = Color.FromArgb(19, 120, 75);
+                    status.ForeColor = SuccessColor;
                     MessageBox.Show(this, "Zapisano trzy pliki CSV w folderze:\r\n" + directory +
                         "\r\n\r\nSprzedaż i refundy: " + invoicesResult.RowCount + "\r\nZwroty towaru: " + returnsResult.RowCount + "\r\nRuchy magazynowe: " + transfersResult.RowCount,
                         "Eksport zakończony", MessageBoxButtons.OK, MessageBoxIcon.Information);
