@@ -117,7 +117,7 @@ namespace EppCsvConverter
             if (!SupportedFormatVersions.Contains(result.FormatVersion))
             {
                 string version = String.IsNullOrWhiteSpace(result.FormatVersion) ? "brak informacji" : result.FormatVersion;
-                throw new InvalidDataException("Niezgodna wersja pliku EDI++. Obsługiwana wersja: 1.11 / 1.12. Wykryta wersja: " + version + ".");
+                throw new InvalidDataException("Niezgodna wersja pliku EDI++. Obsługiwana wersja: " + SupportedFormatVersion + ". Wykryta wersja: " + version + ".");
             }
             result.CodePage = codePage;
             // An unparsable purpose falls back to 3, which selects the long row layout in

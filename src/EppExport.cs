@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Windows.Forms;
-using EppCsvConverter;
 
 namespace EppCsvConverter
 {

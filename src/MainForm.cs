@@ -636,7 +636,7 @@ namespace EppCsvConverter
 
         private void ApplyTaxRulesAndValidation()
         {
-            IEnumerable<InvoiceRecord> source = loadedFakturownia != null ? (IEnumerable<InvoiceRecord>)loadedFakturownia.Invoices
+            IEnumerable<InvoiceRecord> source = loadedFakturownia != null ? loadedFakturownia.Invoices
                 : loadedVtr != null ? loadedVtr.Invoices
                 : loaded != null ? loaded.Invoices
                 : Enumerable.Empty<InvoiceRecord>();

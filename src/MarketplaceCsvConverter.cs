@@ -62,7 +62,7 @@ namespace EppCsvConverter {
                 // parses. "23" and "23.00" count as two rates, and then only gross is kept. The
                 // rate is a percentage: 123.00 at 23 gives net 100.00 and VAT 23.00.
                 if (rates.Count == 1 && decimal.TryParse(rates[0], NumberStyles.Any, CultureInfo.InvariantCulture, out taxRate)) {
-                    decimal net = RoundMoney((total / (1 + taxRate / 100)));
+                    decimal net = RoundMoney(total / (1 + taxRate / 100));
                     inv.VatBreakdown.Add(new VatTotals { Rate = FormatRate(taxRate), Net = net, Vat = RoundMoney(total - net), Gross = total });
                 } else inv.VatBreakdown.Add(new VatTotals { Rate = "", NetAvailable = false, VatAvailable = false, Gross = total });
                 result.Invoices.Add(inv);

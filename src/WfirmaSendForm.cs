@@ -75,7 +75,7 @@ namespace EppCsvConverter
                 progress.Value = Math.Max(progress.Minimum, Math.Min(progress.Maximum, e.ProgressPercentage));
                 status.Text = e.UserState == null ? "Wysyłanie…" : e.UserState.ToString();
             };
-            worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(SendCompleted);
+            worker.RunWorkerCompleted += SendCompleted;
             // The worker starts on Shown, so the dialog is visible before the first progress
             // report arrives.
             Shown += delegate { worker.RunWorkerAsync(); };
