@@ -1,12 +1,6 @@
-using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace EppCsvConverter
 {

@@ -2,13 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Runtime.Serialization.Json;
-using System.Security;
 using System.Text;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace EppCsvConverter {
     internal static class VtrConverter {
